@@ -51,7 +51,7 @@ while ((changes < 6 || reportAt > 0) && turtle != null && Time.time < 900f)
     foreach (PlayedSound s in AudioSource.Played.Skip(heard).Where(s => s.clip == "hello"))
     {
         if (s.source.gameObject.peer == w.Client) { clientHellos++; continue; }
-        Console.WriteLine($"{s.time,6:0.0} s  hello, {s.time - lastHello:0.0} s after the last, heard {s.minDistance:0}-{s.maxDistance:0} m at volume {s.volume:0.0}");
+        Console.WriteLine($"{s.time,6:0.0} s  hello, {s.time - lastHello:0.0} s after {(lastHello > 0 ? "the last" : "it came out")}, heard {s.minDistance:0}-{s.maxDistance:0} m at volume {s.volume:0.0}");
         lastHello = s.time;
     }
     heard = AudioSource.Played.Count;
