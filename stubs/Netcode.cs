@@ -137,8 +137,8 @@ namespace Unity.Netcode
         [NonSerialized] private NetworkObject hostObject;
         [NonSerialized] private readonly List<NetworkObject> clientCopies = new List<NetworkObject>();
 
-        public ulong NetworkObjectId { get; private set; }
-        public bool IsSpawned { get; private set; }
+        [field: NonSerialized] public ulong NetworkObjectId { get; private set; }
+        [field: NonSerialized] public bool IsSpawned { get; private set; }
 
         /// <summary>On the host: registers the object and makes each client's copy.</summary>
         public void Spawn()

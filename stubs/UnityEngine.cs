@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public override string ToString() => name;
-
         public static GameObject Instantiate(GameObject original, Transform parent, bool instantiateInWorldSpace)
         {
             GameObject copy = Clone(original);
@@ -182,9 +180,7 @@ namespace UnityEngine
         internal bool runs => !destroyed && enabled && owner.live && owner.activeInHierarchy;
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;
