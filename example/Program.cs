@@ -66,7 +66,7 @@ if (hit)
 {
     Console.WriteLine("\nAlice, 1 m away, hits the turtle with her shovel. Bob stands 5.85 m away, Dana (client) 3 m, Carl outside.");
     w.Alice.transform.position = at + new Vector3(1, 0, 0);
-    turtle.gameObject.GetComponentInChildren<EnemyAICollisionDetect>(true).Hit(1, w.Alice);
+    World.Hit(turtle, w.Alice);
 }
 else
 {

@@ -96,6 +96,10 @@ public sealed class World
         return null;
     }
 
+    /// <summary>A player's shovel hits the turtle's hitbox.</summary>
+    public static void Hit(TurtleAI turtle, PlayerControllerB player) =>
+        turtle.gameObject.GetComponentInChildren<EnemyAICollisionDetect>(true).Hit(1, player);
+
     /// <summary>The client's copy of a host object, by its network id.</summary>
     public T OnClient<T>(Component hostObject) where T : Component =>
         Client.SpawnManager.SpawnedObjects.TryGetValue(hostObject.GetComponent<NetworkObject>().NetworkObjectId, out NetworkObject copy)

@@ -120,7 +120,6 @@ namespace BepInEx.Configuration
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
             }
-            entries.RemoveAll(e => e.section == section && e.key == key);
             entries.Add((section, key, description, defaultValue, () => entry.Value));
             Save();
             return entry;

@@ -27,7 +27,7 @@ public class DetonationTests : TurtleTest
         World.Run(1f);
         Assert.Equal(0, Booms(w.Host));
 
-        Hit(t);
+        World.Hit(t, w.Alice);
         World.Run(1f);
         Assert.Equal(1, Booms(w.Host));
     }
@@ -56,7 +56,7 @@ public class DetonationTests : TurtleTest
         ulong id = t.NetworkObjectId;
         TurtleAI copy = w.OnClient<TurtleAI>(t);
         World.Run(0.1f);
-        Hit(t);
+        World.Hit(t, w.Alice);
         World.Run(1f);
         Assert.True(t.isEnemyDead && t != null);
 
@@ -86,7 +86,7 @@ public class MultiplayerTests : TurtleTest
         TurtleAI t = LoadLandAndSpawn();
         World.Run(0.1f);
         w.Dana.transform.position = t.transform.position + new Vector3(0, 0, -3);
-        Hit(t);
+        World.Hit(t, w.Alice);
         World.Run(1f);
 
         Assert.Equal(1, Booms(w.Client));

@@ -63,9 +63,6 @@ public abstract class TurtleTest : IDisposable
         return w.SpawnUntilTurtle();
     }
 
-    /// <summary>Alice's shovel hits the turtle's hitbox.</summary>
-    protected void Hit(TurtleAI t) => t.gameObject.GetComponentInChildren<EnemyAICollisionDetect>(true).Hit(1, w.Alice);
-
     protected static int Booms(NetworkManager peer) =>
         AudioSource.Played.Count(s => s.clip == "boom" && s.source.gameObject.peer == peer);
 }
