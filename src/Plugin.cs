@@ -327,7 +327,7 @@ namespace TurtleMod
             Matrix4x4 worldToRef = reference.worldToLocalMatrix;
             // The first corner seeds the bounds. Starting from an empty Bounds would pull the
             // origin into the total.
-            bool first = false;
+            bool seeded = false;
             Bounds total = new Bounds();
             foreach (var mf in reference.GetComponentsInChildren<MeshFilter>(true))
             {
@@ -345,7 +345,7 @@ namespace TurtleMod
                         (i & 2) == 0 ? -1 : 1,
                         (i & 4) == 0 ? -1 : 1));
                     Vector3 p = toRef.MultiplyPoint3x4(corner);
-                    if (!first) { total = new Bounds(p, Vector3.zero); first = true; }
+                    if (!seeded) { total = new Bounds(p, Vector3.zero); seeded = true; }
                     else total.Encapsulate(p);
                 }
             }

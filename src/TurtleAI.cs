@@ -399,15 +399,15 @@ public class TurtleAI : EnemyAI
         int n = 0;
         foreach (Transform t in visual.GetComponentsInChildren<Transform>(true).OrderBy(x => x.name))
         {
-            string nn = t.name.ToLowerInvariant();
+            string lower = t.name.ToLowerInvariant();
             PartKind? k = null;
 
-            if (nn.Contains("head")) k = PartKind.Head;
-            else if (nn.Contains("eye") || nn.Contains("mouth")) k = PartKind.HeadAttached;
-            else if (nn.Contains("neck")) k = PartKind.Neck;
-            else if (nn.Contains("shell")) k = PartKind.Shell;
-            else if (nn.Contains("button")) k = PartKind.ShellAttached;
-            else if (nn.Contains("feet") || nn.Contains("foot") || nn.Contains("leg")) k = PartKind.Foot;
+            if (lower.Contains("head")) k = PartKind.Head;
+            else if (lower.Contains("eye") || lower.Contains("mouth")) k = PartKind.HeadAttached;
+            else if (lower.Contains("neck")) k = PartKind.Neck;
+            else if (lower.Contains("shell")) k = PartKind.Shell;
+            else if (lower.Contains("button")) k = PartKind.ShellAttached;
+            else if (lower.Contains("feet") || lower.Contains("foot") || lower.Contains("leg")) k = PartKind.Foot;
 
             if (k == null) continue;
 
@@ -489,18 +489,18 @@ public class TurtleAI : EnemyAI
                     break;
 
                 case PartKind.HeadAttached:
-                    Vector3 huBase = headPart != null ? headPart.basePos : p.basePos;
-                    Vector3 huPos = huBase + headRot * (p.basePos - huBase);
+                    Vector3 headOrigin = headPart != null ? headPart.basePos : p.basePos;
+                    Vector3 attachedPos = headOrigin + headRot * (p.basePos - headOrigin);
                     // Turns around the head first, then around the shell.
-                    if (haveShell) huPos = shellOrigin + shellRot * (huPos - shellOrigin);
-                    p.t.localPosition = huPos;
+                    if (haveShell) attachedPos = shellOrigin + shellRot * (attachedPos - shellOrigin);
+                    p.t.localPosition = attachedPos;
                     p.t.localRotation = shellRot * headRot * p.baseRot;
                     break;
 
                 case PartKind.Neck:
-                    Quaternion nk = Quaternion.AngleAxis(Mathf.Sin(walkClock) * head * 0.5f, Vector3.up);
+                    Quaternion neckRot = Quaternion.AngleAxis(Mathf.Sin(walkClock) * head * 0.5f, Vector3.up);
                     p.t.localPosition = haveShell ? (shellOrigin + shellRot * (p.basePos - shellOrigin)) : p.basePos;
-                    p.t.localRotation = shellRot * nk * p.baseRot;
+                    p.t.localRotation = shellRot * neckRot * p.baseRot;
                     break;
 
                 case PartKind.Foot:
