@@ -30,7 +30,7 @@ public class TurtleAI : EnemyAI
     /// </summary>
     private bool cameFromTarget;
     /// <summary>
-    /// Nothing shown ever clears this. Once set, it stops server ticks, AI intervals, hello sounds
+    /// Nothing ever clears this. Once set, it stops server ticks, AI intervals, hello sounds
     /// and walking.
     /// </summary>
     private bool detonating;
@@ -304,7 +304,7 @@ public class TurtleAI : EnemyAI
         PlayBoom(pos);
         SpawnExplosionVisual(pos);
         Landmine.SpawnExplosion(
-            pos,false,TurtleConfig.KillRange.Value, TurtleConfig.DamageRange.Value, TurtleConfig.ExplosionDamage.Value);
+            pos, false, TurtleConfig.KillRange.Value, TurtleConfig.DamageRange.Value, TurtleConfig.ExplosionDamage.Value);
     }
 
     private static void SpawnExplosionVisual(Vector3 pos)
